@@ -99,13 +99,14 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (entries.TryGetValue(section + "/" + key, out var bound))
+            string id = section + "/" + key;
+            if (entries.TryGetValue(id, out var bound))
                 return (ConfigEntry<T>)bound;
 
             var entry = new ConfigEntry<T>(this, section, key, description, defaultValue);
-            if (held.TryGetValue(section + "/" + key, out string text))
+            if (held.TryGetValue(id, out string text))
                 entry.Text = text;
-            entries[section + "/" + key] = entry;
+            entries[id] = entry;
             Save();
             return entry;
         }

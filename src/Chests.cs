@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Belvodex.Hot;
 using HarmonyLib;
@@ -33,7 +32,7 @@ namespace Belvodex
         /// All five start as Short, the first enum value, so every chest shows on its ends until
         /// the config says otherwise.
         /// </summary>
-        static readonly Sides[] Defaults = new Sides[5];
+        static readonly Sides[] Defaults = new Sides[Built.Length];
 
         public enum Sides
         {
@@ -56,7 +55,7 @@ namespace Belvodex
         static readonly float[] LongSign = { 0.9f, 0.6f, 0.42f };
         const float Off = 0.01f;
 
-        static Hot.HotHost host;
+        static HotHost host;
         static bool failed;
 
         /// <summary>

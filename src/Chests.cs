@@ -222,27 +222,27 @@ namespace Belvodex
             // adding an entry with a null box.
             Shape shape = boxes[prefab].Value;
             Bounds box = shape.box;
-            bool side = sides[prefab].Value == Sides.Long;
-            float[] scale = side ? LongSign : ShortSign;
+            bool long_sides = sides[prefab].Value == Sides.Long;
+            float[] scale = long_sides ? LongSign : ShortSign;
             // Example: a box 0.8 high gives a sign 0.48 high, its center 0.336 above the bottom.
-            float sign = box.size.y * scale[1];
+            float sign_height = box.size.y * scale[1];
             Vector3 sign_center = new Vector3(box.center.x, box.min.y + box.size.y * scale[2], box.center.z);
-            return side ? new[]
+            return long_sides ? new[]
             {
                 // The front and the back
 
                 new Face { center = sign_center + Vector3.forward * (box.extents.z + Off), normal = Vector3.forward,
-                           width = shape.lid * scale[0], height = sign },
+                           width = shape.lid * scale[0], height = sign_height },
                 new Face { center = sign_center + Vector3.back * (box.extents.z + Off), normal = Vector3.back,
-                           width = shape.lid * scale[0], height = sign }
+                           width = shape.lid * scale[0], height = sign_height }
             } : new[]
             {
                 // The two ends
 
                 new Face { center = sign_center + Vector3.right * (box.extents.x + Off), normal = Vector3.right,
-                           width = box.size.z * scale[0], height = sign },
+                           width = box.size.z * scale[0], height = sign_height },
                 new Face { center = sign_center + Vector3.left * (box.extents.x + Off), normal = Vector3.left,
-                           width = box.size.z * scale[0], height = sign }
+                           width = box.size.z * scale[0], height = sign_height }
             };
         }
 
@@ -358,25 +358,25 @@ namespace Belvodex
         static Shape? Fit(Container chest, string prefab)
         {
             // Measures the instance first so its size goes to the log even when the prefab wins.
-            bool measured = Measure(chest, out Bounds shape, out float lid, out string parts);
+            bool measured = Measure(chest, out Bounds box, out float lid, out string parts);
             Tell(string.Format("{0} at {1}, scale {2}, box {3}, parts: {4}",
-                prefab, chest.transform.position, chest.transform.lossyScale, shape.size, parts));
+                prefab, chest.transform.position, chest.transform.lossyScale, box.size, parts));
 
             // The prefab as the game has it wins over the instance when it has a model
 
             var asset = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
             var original = asset != null ? asset.GetComponentInChildren<Container>(true) : null;
-            if (original != null && Measure(original, out Bounds original_shape, out float original_lid, out string original_parts))
+            if (original != null && Measure(original, out Bounds original_box, out float original_lid, out string original_parts))
             {
                 Tell(string.Format("{0} as the game has it, box {1}, parts: {2}",
-                    prefab, original_shape.size, original_parts));
-                shape = original_shape;
+                    prefab, original_box.size, original_parts));
+                box = original_box;
                 lid = original_lid;
                 measured = true;
             }
 
             // A box under 5 cm high counts as no model.
-            if (!measured || shape.size.y < 0.05f)
+            if (!measured || box.size.y < 0.05f)
             {
                 host.Log.LogWarning("chests: " + prefab + " has no model to measure, it gets no loot sign");
                 return null;
@@ -384,13 +384,13 @@ namespace Belvodex
 
             // No lid found, or one wider than the box: fall back on the whole width
 
-            if (lid <= 0f || lid > shape.size.x)
-                lid = shape.size.x;
+            if (lid <= 0f || lid > box.size.x)
+                lid = box.size.x;
 
             host.Log.LogInfo(string.Format("chests: the loot sign of {0} hangs on a box of {1:0.00} by " +
                 "{2:0.00} by {3:0.00} m with a lid {4:0.00} m wide, on the {5} sides",
-                prefab, shape.size.x, shape.size.z, shape.size.y, lid, sides[prefab].Value));
-            return new Shape { box = shape, lid = lid };
+                prefab, box.size.x, box.size.z, box.size.y, lid, sides[prefab].Value));
+            return new Shape { box = box, lid = lid };
         }
 
         // The bounds of every counted mesh in the chest's own frame. Meshes without a mesh or a

@@ -12,8 +12,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public class Object
@@ -67,7 +66,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         // Components added while the object was inactive wake when it turns active
